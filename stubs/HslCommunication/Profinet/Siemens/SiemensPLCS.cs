@@ -1,0 +1,11 @@
+// Replacement for HslCommunication (not served by the NuGet registry here): the PLC families that
+// the drivers name. The family decides which TSAPs SiemensS7Net sends.
+namespace HslCommunication.Profinet.Siemens
+{
+    public enum SiemensPLCS
+    {
+        S1200,
+        S200,
+        S200Smart,
+    }
+}
