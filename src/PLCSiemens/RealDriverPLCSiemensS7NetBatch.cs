@@ -1,7 +1,5 @@
 using HslCommunication;
 using HslCommunication.Core;
-using HslCommunication.Core.IMessage;
-using HslCommunication.Core.Net;
 using HslCommunication.Core.Pipe;
 using HslCommunication.Profinet.Siemens;
 using PSCommon;

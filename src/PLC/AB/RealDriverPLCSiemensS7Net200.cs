@@ -3,7 +3,6 @@ using PSCommon;
 using HslCommunication;
 using System.Collections.Generic;
 using HslCommunication.Profinet.Siemens;
-using HslCommunication.Profinet.Panasonic;
 using HslCommunication.Core;
 
 namespace RealDriver.PLC.AB

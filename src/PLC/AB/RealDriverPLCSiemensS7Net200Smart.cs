@@ -1,6 +1,4 @@
 using HslCommunication.Core.Pipe;
-using HslCommunication.OPCUA;
-using HslCommunication.Profinet.Omron;
 using HslCommunication.Profinet.Siemens;
 using PSCommon;
 using System;
