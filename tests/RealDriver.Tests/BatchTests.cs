@@ -1,0 +1,112 @@
+using HslCommunication;
+using HslCommunication.Profinet.Siemens;
+using PSCommon;
+using RealDriver.PLCSiemens;
+using Xunit;
+
+namespace RealDriver.Tests
+{
+    public class BatchTests
+    {
+        [Fact]
+        public void Batch_driver_reads_each_tag_from_its_block_and_writes_a_value()
+        {
+            using Plc plc = new Plc();
+            // DB1 holds two blocks, 300 bytes apart; DB2 and M one each.
+            var tags = new (string Area, string Address, DataType Type, object Value, byte[] Memory)[]
+            {
+                ("DB", "1.0.3", DataType.BOOL, true, plc.Db(1)),
+                ("DB", "1.1", DataType.BYTE, (byte)200, plc.Db(1)),
+                ("DB", "1.2", DataType.SBYTE, (sbyte)-123, plc.Db(1)),
+                ("DB", "1.4", DataType.INT16, (short)-12345, plc.Db(1)),
+                ("DB", "1.300", DataType.UINT16, (ushort)54321, plc.Db(1)),
+                ("DB", "1.302.6", DataType.BOOL, true, plc.Db(1)),
+                ("DB", "1.304", DataType.DINT32, -123456789, plc.Db(1)),
+                ("DB", "2.0", DataType.UDINT32, 3000000000u, plc.Db(2)),
+                ("DB", "2.4", DataType.INT64, -1234567890123L, plc.Db(2)),
+                ("DB", "2.12", DataType.UINT64, 12345678901234567890UL, plc.Db(2)),
+                ("M", "10.1", DataType.BOOL, true, plc.M),
+                ("M", "12", DataType.FLOAT32, 1.5f, plc.M),
+                ("M", "16", DataType.FLOAT64, -2.25, plc.M),
+            };
+            List<MyTag> myTags = new List<MyTag>();
+            foreach (var t in tags)
+            {
+                Plc.Seed(t.Memory, t.Address.Contains('.') && t.Area == "DB" ? t.Address.Substring(t.Address.IndexOf('.') + 1) : t.Address, t.Value);
+                myTags.Add(Plc.Tag($"{t.Area}{t.Address}", t.Type, t.Area, t.Address, t.Value));
+            }
+            RealDriverPLCSiemensS7NetBatch driver = new RealDriverPLCSiemensS7NetBatch();
+
+            Assert.True(driver.BulkInit(Plc.Device(new MyDevicePLCSiemensS7Net { PlcType = SiemensPLCS.S1200, Rack = 0, Slot = 1 }, plc.Port, myTags)));
+            Assert.True(driver.Connect());
+            Assert.True(driver.BulkReadDevice());
+            for (int i = 0; i < tags.Length; i++)
+            {
+                Assert.Equal((myTags[i].Name, tags[i].Value, 0, 1L), (myTags[i].Name, Plc.Content(myTags[i]), myTags[i].Value.ErrorCode, myTags[i].GoodTimes));
+            }
+
+            MyTag word = myTags[3];
+            OperateResult written = driver.Write2Device(word.DataType, new OperateResult<short> { Content = 4321 }, word.AddrType, word.AddrValue, false, 0);
+            Assert.True(written.IsSuccess, written.Message);
+            Assert.True(driver.BulkReadDevice());
+            Assert.Equal((short)4321, Plc.Content(word));
+            Assert.True(driver.Close());
+        }
+
+        [Fact]
+        public void Block_plan_fits_fills_exactly_and_overflows()
+        {
+            Dictionary<string, List<MyBeginEndPair>> ranges = new Dictionary<string, List<MyBeginEndPair>>
+            {
+                ["DB1"] = Ranges(0, 3, 10, 13),
+                ["DB2"] = Ranges(0, 3, 116, 119, 130, 133),
+                ["DB3"] = Ranges(0, 3, 200, 203),
+            };
+
+            List<MyReadPair> plan = SiemensByte.GetAllReadList(ranges);
+
+            Assert.Equal(new[] { "DB1 0 14", "DB2 0 120", "DB2 130 4", "DB3 0 4", "DB3 200 4" }, plan.Select(p => $"{p.addrType} {p.begin_addrValue} {p.count}"));
+        }
+
+        [Fact]
+        public void DB_address_moves_its_number_into_the_area()
+        {
+            Dictionary<string, List<MyBeginEndPair>> ranges = new Dictionary<string, List<MyBeginEndPair>>();
+            MyTag tag = new MyTag { AddrType = "DB", AddrValue = "11.0.1", DataType = DataType.BOOL };
+
+            SiemensByte.AddAddress(ranges, tag);
+
+            Assert.Equal(("DB11", "0.1", 0, 0, 1), (tag.AddrType, tag.AddrValue, tag.begin_dbb, tag.end_dbb, tag.end_dbx));
+            Assert.Equal(new[] { "DB11" }, ranges.Keys);
+        }
+
+        [Fact]
+        public void Unsupported_area_is_logged_and_never_read()
+        {
+            using Plc plc = new Plc();
+            MyTag counter = Plc.Tag("counter", DataType.INT16, "C", "4", (short)0);
+            MyTag word = Plc.Tag("word", DataType.INT16, "M", "4", (short)0);
+            RealDriverPLCSiemensS7NetBatch driver = new RealDriverPLCSiemensS7NetBatch();
+
+            string log = Plc.Console(() => driver.BulkInit(Plc.Device(new MyDevicePLCSiemensS7Net(), plc.Port, new[] { counter, word })));
+
+            Assert.Contains("不支持的PLC地址类型 C", log);
+            Assert.True(driver.BulkReadDevice());
+            Assert.Equal((0L, 0L), (counter.GoodTimes, counter.BadTimes));
+            Assert.NotEqual(0, counter.Value.ErrorCode);
+        }
+
+        [Fact]
+        public void Write_of_a_value_of_another_type_returns_null()
+        {
+            RealDriverPLCSiemensS7NetBatch driver = new RealDriverPLCSiemensS7NetBatch();
+
+            Assert.Null(driver.Write2Device(DataType.INT16, new OperateResult<int> { Content = 5 }, "DB1", "4", false, 0));
+        }
+
+        private static List<MyBeginEndPair> Ranges(params int[] beginEnd)
+        {
+            return beginEnd.Chunk(2).Select(p => new MyBeginEndPair { begin_addrValue = p[0], end_addrValue = p[1] }).ToList();
+        }
+    }
+}
