@@ -96,7 +96,7 @@ namespace RealDriver.PLCSiemens
 
         public override OperateResult Write2Device(DataType writeDataType, OperateResult newValue, string addrType, string addrValue, bool bitEnable, UInt16 bitMask)
         {
-            var oper = SiemensByte.WriteByte(this, writeDataType, newValue, addrType, addrValue, false, 0);
+            var oper = SiemensByte.WriteByte(this, writeDataType, newValue, addrType, addrValue, bitEnable, bitMask);
             return oper;
         }
 

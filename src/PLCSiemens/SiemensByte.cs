@@ -545,7 +545,7 @@ namespace RealDriver.PLCSiemens
                             }
                             else
                             {
-                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, (Int16)v.Content);
+                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, new byte[] { (byte)v.Content });
                             }
                         }
                         break;
@@ -562,7 +562,7 @@ namespace RealDriver.PLCSiemens
                             }
                             else
                             {
-                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, (Int16)v.Content);
+                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, new byte[] { v.Content });
                             }
                         }
                         break;
@@ -654,7 +654,7 @@ namespace RealDriver.PLCSiemens
                                     bitPos++;
                                 }
                                 Int32 value2 = (Int32)(v.Content << bitPos);
-                                UInt16 clearMask = (UInt16)~bitMask;
+                                Int32 clearMask = (Int32)~bitMask;
                                 Int32 result2 = (Int32)((value2 & bitMask) | (resultbit & clearMask));
 
                                 result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);
@@ -683,7 +683,7 @@ namespace RealDriver.PLCSiemens
                                     bitPos++;
                                 }
                                 UInt32 value2 = (UInt32)(v.Content << bitPos);
-                                UInt16 clearMask = (UInt16)~bitMask;
+                                UInt32 clearMask = (UInt32)~bitMask;
                                 UInt32 result2 = (UInt32)((value2 & bitMask) | (resultbit & clearMask));
 
                                 result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);
@@ -713,7 +713,7 @@ namespace RealDriver.PLCSiemens
                                     bitPos++;
                                 }
                                 Int64 value2 = (Int64)(v.Content << bitPos);
-                                UInt16 clearMask = (UInt16)~bitMask;
+                                Int64 clearMask = (Int64)~bitMask;
                                 Int64 result2 = (Int64)((value2 & bitMask) | (resultbit & clearMask));
 
                                 result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);
@@ -742,7 +742,7 @@ namespace RealDriver.PLCSiemens
                                     bitPos++;
                                 }
                                 UInt64 value2 = (UInt64)(v.Content << bitPos);
-                                UInt16 clearMask = (UInt16)~bitMask;
+                                UInt64 clearMask = (UInt64)~bitMask;
                                 UInt64 result2 = (UInt64)((value2 & bitMask) | (resultbit & clearMask));
 
                                 result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);

@@ -104,6 +104,39 @@ namespace RealDriver.Tests
             Assert.Null(driver.Write2Device(DataType.INT16, new OperateResult<int> { Content = 5 }, "DB1", "4", false, 0));
         }
 
+        [Fact]
+        public void Masked_write_changes_only_the_bits_under_the_mask()
+        {
+            using Plc plc = new Plc();
+            Plc.Seed(plc.Db(1), "4", (short)0x1234);
+            Plc.Seed(plc.Db(1), "8", 0x12345678);
+            RealDriverPLCSiemensS7NetBatch driver = Writer(plc);
+
+            Assert.True(driver.Write2Device(DataType.INT16, new OperateResult<short> { Content = 5 }, "DB1", "4", true, 0x00F0).IsSuccess);
+            Assert.True(driver.Write2Device(DataType.DINT32, new OperateResult<int> { Content = 5 }, "DB1", "8", true, 0x00F0).IsSuccess);
+
+            Assert.Equal(new byte[] { 0x12, 0x54, 0x00, 0x00, 0x12, 0x34, 0x56, 0x58 }, plc.Db(1).Skip(4).Take(8));
+        }
+
+        [Fact]
+        public void Byte_write_changes_that_byte_alone()
+        {
+            using Plc plc = new Plc();
+            plc.Db(1)[2] = 0x77;
+
+            Assert.True(Writer(plc).Write2Device(DataType.BYTE, new OperateResult<byte> { Content = 5 }, "DB1", "1", false, 0).IsSuccess);
+
+            Assert.Equal(new byte[] { 5, 0x77 }, plc.Db(1).Skip(1).Take(2));
+        }
+
+        /// <summary>A Batch driver with no tags, set up for the stand-in; its first write connects.</summary>
+        private static RealDriverPLCSiemensS7NetBatch Writer(Plc plc)
+        {
+            RealDriverPLCSiemensS7NetBatch driver = new RealDriverPLCSiemensS7NetBatch();
+            driver.BulkInit(Plc.Device(new MyDevicePLCSiemensS7Net(), plc.Port, new MyTag[0]));
+            return driver;
+        }
+
         private static List<MyBeginEndPair> Ranges(params int[] beginEnd)
         {
             return beginEnd.Chunk(2).Select(p => new MyBeginEndPair { begin_addrValue = p[0], end_addrValue = p[1] }).ToList();
