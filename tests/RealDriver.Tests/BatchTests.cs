@@ -32,7 +32,7 @@ namespace RealDriver.Tests
             List<MyTag> myTags = new List<MyTag>();
             foreach (var t in tags)
             {
-                Plc.Seed(t.Memory, t.Address.Contains('.') && t.Area == "DB" ? t.Address.Substring(t.Address.IndexOf('.') + 1) : t.Address, t.Value);
+                Plc.Seed(t.Memory, t.Area == "DB" ? t.Address.Substring(t.Address.IndexOf('.') + 1) : t.Address, t.Value);
                 myTags.Add(Plc.Tag($"{t.Area}{t.Address}", t.Type, t.Area, t.Address, t.Value));
             }
             RealDriverPLCSiemensS7NetBatch driver = new RealDriverPLCSiemensS7NetBatch();

@@ -79,35 +79,43 @@ namespace HslCommunication.Profinet.Siemens
 
         public override OperateResult<byte[]> Read(string address, ushort length)
         {
-            OperateResult<byte[]> item = Item(address, 0x02, length, false);
-            return item.IsSuccess ? ItemData(Job(Parameter(0x04, item.Content), Array.Empty<byte>())) : item;
+            return ReadItem(address, 0x02, length);
         }
 
         public override OperateResult<bool> ReadBool(string address)
         {
-            OperateResult<byte[]> item = Item(address, 0x01, 1, true);
-            OperateResult<byte[]> read = item.IsSuccess ? ItemData(Job(Parameter(0x04, item.Content), Array.Empty<byte>())) : item;
+            OperateResult<byte[]> read = ReadItem(address, 0x01, 1);
             return read.IsSuccess ? OperateResult.CreateSuccessResult(read.Content[0] != 0) : OperateResult.CreateFailedResult<bool>(read);
         }
 
         public override OperateResult Write(string address, byte[] value)
         {
-            OperateResult<byte[]> item = Item(address, 0x02, value.Length, false);
             int bits = value.Length * 8;
-            return item.IsSuccess ? WriteAnswer(Job(Parameter(0x05, item.Content), new byte[] { 0x00, 0x04, (byte)(bits >> 8), (byte)bits }.Concat(value).ToArray())) : item;
+            return WriteItem(address, 0x02, value.Length, new byte[] { 0x00, 0x04, (byte)(bits >> 8), (byte)bits }.Concat(value).ToArray());
         }
 
         public override OperateResult Write(string address, bool value)
         {
-            OperateResult<byte[]> item = Item(address, 0x01, 1, true);
-            return item.IsSuccess ? WriteAnswer(Job(Parameter(0x05, item.Content), new byte[] { 0x00, 0x03, 0x00, 0x01, (byte)(value ? 1 : 0) })) : item;
+            return WriteItem(address, 0x01, 1, new byte[] { 0x00, 0x03, 0x00, 0x01, (byte)(value ? 1 : 0) });
+        }
+
+        private OperateResult<byte[]> ReadItem(string address, byte transportSize, int count)
+        {
+            OperateResult<byte[]> item = Item(address, transportSize, count);
+            return item.IsSuccess ? ItemData(Job(Parameter(0x04, item.Content), Array.Empty<byte>())) : item;
+        }
+
+        private OperateResult WriteItem(string address, byte transportSize, int count, byte[] data)
+        {
+            OperateResult<byte[]> item = Item(address, transportSize, count);
+            return item.IsSuccess ? WriteAnswer(Job(Parameter(0x05, item.Content), data)) : item;
         }
 
         /// <summary>
         /// The 12-byte item for an address: BIT items point at the bit, BYTE items at bit 0 of the
         /// byte.
         /// </summary>
-        private static OperateResult<byte[]> Item(string address, byte transportSize, int count, bool bit)
+        private static OperateResult<byte[]> Item(string address, byte transportSize, int count)
         {
             Match match = AddressPattern.Match(address ?? "");
             if (!match.Success)
@@ -117,7 +125,7 @@ namespace HslCommunication.Profinet.Siemens
             string area = match.Groups["area"].Value.ToUpperInvariant();
             byte areaCode = area switch { "I" => 0x81, "Q" => 0x82, "M" => 0x83, _ => 0x84 };
             int db = area == "V" ? 1 : match.Groups["db"].Success ? int.Parse(match.Groups["db"].Value) : 0;
-            int bitAddress = int.Parse(match.Groups["byte"].Value) * 8 + (bit && match.Groups["bit"].Success ? int.Parse(match.Groups["bit"].Value) : 0);
+            int bitAddress = int.Parse(match.Groups["byte"].Value) * 8 + (transportSize == 0x01 && match.Groups["bit"].Success ? int.Parse(match.Groups["bit"].Value) : 0);
             return OperateResult.CreateSuccessResult(new byte[]
             {
                 0x12, 0x0A, 0x10, transportSize, (byte)(count >> 8), (byte)count, (byte)(db >> 8), (byte)db,
