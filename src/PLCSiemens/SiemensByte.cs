@@ -221,6 +221,9 @@ namespace RealDriver.PLCSiemens
                 // AddAddress gives every key at least one pair, so index 0 exists. A block never
                 // spans two area keys.
                 int FirstBegin = BeginEndList[0].begin_addrValue;
+                // The furthest end of the ranges taken into the open block; a shorter range may
+                // sort after a longer one.
+                int BlockEnd = FirstBegin;
                 int tNeedReadCount = 0;
                 int Total = BeginEndList.Count;
                 bool HaveADDBulk = false;
@@ -231,11 +234,12 @@ namespace RealDriver.PLCSiemens
                 // 200, i=1 then fits at 4 bytes, and {200, 4} is added after the loop.
                 for (int i = 0; i < Total;)
                 {
-                    tNeedReadCount = BeginEndList[i].end_addrValue - FirstBegin + 1;
+                    tNeedReadCount = Math.Max(BlockEnd, BeginEndList[i].end_addrValue) - FirstBegin + 1;
                     // 单次连续读取字节数量 小于允许最大字节数
                     if (tNeedReadCount < SiemensByte.OneBulkMaxBytes)
                     {
                         HaveADDBulk = false;
+                        BlockEnd = FirstBegin + tNeedReadCount - 1;
                         // 啥都不用干
                         i++;
                         continue;
@@ -267,6 +271,7 @@ namespace RealDriver.PLCSiemens
                         else
                         {
                             FirstBegin = BeginEndList[i + 1].begin_addrValue;
+                            BlockEnd = FirstBegin;
                             i++;
                         }
                     }
@@ -279,15 +284,16 @@ namespace RealDriver.PLCSiemens
                         newPair.TagList = new List<MyTag>();
                         newPair.addrType = AddrType;
                         newPair.begin_addrValue = FirstBegin;
-                        // The block closes at the previous range's end and leaves out range i,
-                        // which opens the next block.
-                        newPair.count = (BeginEndList[i - 1].end_addrValue - FirstBegin + 1);
+                        // The block closes at the furthest end of the ranges before i and leaves
+                        // out range i, which opens the next block.
+                        newPair.count = (BlockEnd - FirstBegin + 1);
 
                         AllReadList.Add(newPair);
                         HaveADDBulk = true;
 
                         // 更新 FirstBegin
                         FirstBegin = BeginEndList[i].begin_addrValue;
+                        BlockEnd = FirstBegin;
                     }
                 }
 

@@ -61,11 +61,14 @@ namespace RealDriver.Tests
                 ["DB1"] = Ranges(0, 3, 10, 13),
                 ["DB2"] = Ranges(0, 3, 116, 119, 130, 133),
                 ["DB3"] = Ranges(0, 3, 200, 203),
+                // A shorter range after a longer one: the block reaches the longer one's end.
+                ["DB4"] = Ranges(10, 13, 11, 12),
+                ["DB5"] = Ranges(0, 7, 1, 1, 200, 203),
             };
 
             List<MyReadPair> plan = SiemensByte.GetAllReadList(ranges);
 
-            Assert.Equal(new[] { "DB1 0 14", "DB2 0 120", "DB2 130 4", "DB3 0 4", "DB3 200 4" }, plan.Select(p => $"{p.addrType} {p.begin_addrValue} {p.count}"));
+            Assert.Equal(new[] { "DB1 0 14", "DB2 0 120", "DB2 130 4", "DB3 0 4", "DB3 200 4", "DB4 10 4", "DB5 0 8", "DB5 200 4" }, plan.Select(p => $"{p.addrType} {p.begin_addrValue} {p.count}"));
         }
 
         [Fact]
