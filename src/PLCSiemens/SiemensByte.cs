@@ -583,7 +583,8 @@ namespace RealDriver.PLCSiemens
                             }
                             else if (bitEnable)
                             {
-                                Int16 resultbit = RealDriver.InnerDriverBase.ReadInt16(PlcRegisterValue).Content;
+                                OperateResult<Int16> current = RealDriver.InnerDriverBase.ReadInt16(PlcRegisterValue);
+                                Int16 resultbit = current.Content;
                                 // bitPos becomes the index of the lowest set bit of bitMask; a
                                 // zero mask stops the loop with bitPos 0.
                                 int bitPos = 0;
@@ -599,11 +600,11 @@ namespace RealDriver.PLCSiemens
                                 // value 5 give bitPos 4 and value2 0x50, so 0x50 | (0x1234 &
                                 // 0xFF0F) = 0x1254. Value bits shifted outside the mask are
                                 // dropped, and a zero mask writes back the value just read. A
-                                // change made in the PLC between this read and the write is
-                                // overwritten.
+                                // failed read is returned and nothing is written. A change made in
+                                // the PLC between this read and the write is overwritten.
                                 Int16 result2 = (Int16)((value2 & bitMask) | (resultbit & clearMask));
 
-                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
                             else
                             {
@@ -620,7 +621,8 @@ namespace RealDriver.PLCSiemens
                             }
                             else if (bitEnable)
                             {
-                                UInt16 resultbit = RealDriver.InnerDriverBase.ReadUInt16(PlcRegisterValue).Content;
+                                OperateResult<UInt16> current = RealDriver.InnerDriverBase.ReadUInt16(PlcRegisterValue);
+                                UInt16 resultbit = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -633,7 +635,7 @@ namespace RealDriver.PLCSiemens
                                 // Same merge as the INT16 case, on unsigned values.
                                 UInt16 result2 = (UInt16)((value2 & bitMask) | (resultbit & clearMask));
 
-                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
                             else
                             {
@@ -651,7 +653,8 @@ namespace RealDriver.PLCSiemens
                             }
                             else if (bitEnable)
                             {
-                                Int32 resultbit = RealDriver.InnerDriverBase.ReadInt32(PlcRegisterValue).Content;
+                                OperateResult<Int32> current = RealDriver.InnerDriverBase.ReadInt32(PlcRegisterValue);
+                                Int32 resultbit = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -663,7 +666,7 @@ namespace RealDriver.PLCSiemens
                                 Int32 clearMask = (Int32)~bitMask;
                                 Int32 result2 = (Int32)((value2 & bitMask) | (resultbit & clearMask));
 
-                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
                             else
                             {
@@ -680,7 +683,8 @@ namespace RealDriver.PLCSiemens
                             }
                             else if (bitEnable)
                             {
-                                UInt32 resultbit = RealDriver.InnerDriverBase.ReadUInt32(PlcRegisterValue).Content;
+                                OperateResult<UInt32> current = RealDriver.InnerDriverBase.ReadUInt32(PlcRegisterValue);
+                                UInt32 resultbit = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -692,7 +696,7 @@ namespace RealDriver.PLCSiemens
                                 UInt32 clearMask = (UInt32)~bitMask;
                                 UInt32 result2 = (UInt32)((value2 & bitMask) | (resultbit & clearMask));
 
-                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
                             else
                             {
@@ -710,7 +714,8 @@ namespace RealDriver.PLCSiemens
                             }
                             else if (bitEnable)
                             {
-                                Int64 resultbit = RealDriver.InnerDriverBase.ReadInt64(PlcRegisterValue).Content;
+                                OperateResult<Int64> current = RealDriver.InnerDriverBase.ReadInt64(PlcRegisterValue);
+                                Int64 resultbit = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -722,7 +727,7 @@ namespace RealDriver.PLCSiemens
                                 Int64 clearMask = (Int64)~bitMask;
                                 Int64 result2 = (Int64)((value2 & bitMask) | (resultbit & clearMask));
 
-                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
                             else
                             {
@@ -739,7 +744,8 @@ namespace RealDriver.PLCSiemens
                             }
                             else if (bitEnable)
                             {
-                                UInt64 resultbit = RealDriver.InnerDriverBase.ReadUInt64(PlcRegisterValue).Content;
+                                OperateResult<UInt64> current = RealDriver.InnerDriverBase.ReadUInt64(PlcRegisterValue);
+                                UInt64 resultbit = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -751,7 +757,7 @@ namespace RealDriver.PLCSiemens
                                 UInt64 clearMask = (UInt64)~bitMask;
                                 UInt64 result2 = (UInt64)((value2 & bitMask) | (resultbit & clearMask));
 
-                                result = RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2);
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
                             else
                             {

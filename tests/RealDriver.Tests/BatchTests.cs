@@ -119,6 +119,14 @@ namespace RealDriver.Tests
             Assert.True(driver.Write2Device(DataType.DINT32, new OperateResult<int> { Content = 5 }, "DB1", "8", true, 0x00F0).IsSuccess);
 
             Assert.Equal(new byte[] { 0x12, 0x54, 0x00, 0x00, 0x12, 0x34, 0x56, 0x58 }, plc.Db(1).Skip(4).Take(8));
+
+            // The PLC restarts under the open connection: the read fails, and nothing is written.
+            int port = plc.Port;
+            plc.Dispose();
+            using Plc restarted = new Plc(port);
+            Plc.Seed(restarted.Db(1), "4", (short)0x1234);
+            Assert.False(driver.Write2Device(DataType.INT16, new OperateResult<short> { Content = 5 }, "DB1", "4", true, 0x00F0).IsSuccess);
+            Assert.Equal(new byte[] { 0x12, 0x34 }, restarted.Db(1).Skip(4).Take(2));
         }
 
         [Fact]
