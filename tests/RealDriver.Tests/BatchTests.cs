@@ -113,12 +113,20 @@ namespace RealDriver.Tests
             using Plc plc = new Plc();
             Plc.Seed(plc.Db(1), "4", (short)0x1234);
             Plc.Seed(plc.Db(1), "8", 0x12345678);
+            Plc.Seed(plc.Db(1), "12", 0x12345678u);
+            Plc.Seed(plc.Db(1), "16", 0x1234567812345678L);
+            Plc.Seed(plc.Db(1), "24", 0x1234567812345678UL);
             RealDriverPLCSiemensS7NetBatch driver = Writer(plc);
 
             Assert.True(driver.Write2Device(DataType.INT16, new OperateResult<short> { Content = 5 }, "DB1", "4", true, 0x00F0).IsSuccess);
             Assert.True(driver.Write2Device(DataType.DINT32, new OperateResult<int> { Content = 5 }, "DB1", "8", true, 0x00F0).IsSuccess);
+            Assert.True(driver.Write2Device(DataType.UDINT32, new OperateResult<uint> { Content = 5 }, "DB1", "12", true, 0x00F0).IsSuccess);
+            Assert.True(driver.Write2Device(DataType.INT64, new OperateResult<long> { Content = 5 }, "DB1", "16", true, 0x00F0).IsSuccess);
+            Assert.True(driver.Write2Device(DataType.UINT64, new OperateResult<ulong> { Content = 5 }, "DB1", "24", true, 0x00F0).IsSuccess);
 
-            Assert.Equal(new byte[] { 0x12, 0x54, 0x00, 0x00, 0x12, 0x34, 0x56, 0x58 }, plc.Db(1).Skip(4).Take(8));
+            Assert.Equal(new byte[] { 0x12, 0x54, 0x00, 0x00, 0x12, 0x34, 0x56, 0x58, 0x12, 0x34, 0x56, 0x58 }, plc.Db(1).Skip(4).Take(12));
+            Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78, 0x12, 0x34, 0x56, 0x58 }, plc.Db(1).Skip(16).Take(8));
+            Assert.Equal(new byte[] { 0x12, 0x34, 0x56, 0x78, 0x12, 0x34, 0x56, 0x58 }, plc.Db(1).Skip(24).Take(8));
 
             // The PLC restarts under the open connection: the read fails, and nothing is written.
             int port = plc.Port;
