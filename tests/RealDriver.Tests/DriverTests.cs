@@ -24,7 +24,7 @@ namespace RealDriver.Tests
             ("24", DataType.UINT64, 12345678901234567890UL),
             ("32", DataType.FLOAT32, 1.5f),
             ("36", DataType.FLOAT64, -2.25),
-            ("44", DataType.STRING, "A"),
+            ("44", DataType.STRING, "Hello"),
         };
 
         [Theory]
@@ -40,7 +40,8 @@ namespace RealDriver.Tests
             List<MyTag> tags = EveryType.Select(t => Plc.Tag(t.Type.ToString(), t.Type, "", area + t.Address, t.Value)).ToList();
             foreach (var t in EveryType)
             {
-                Plc.Seed(memory, t.Address, t.Value);
+                // A text is kept behind its length; the rack and slot PLC puts its maximum length first.
+                Plc.Seed(memory, t.Address, t.Value is string text ? (kind == "S7Net" ? "\x14" : "") + (char)text.Length + text : t.Value);
             }
             (RealDriverBase driver, MyDevice device) = kind switch
             {

@@ -294,7 +294,7 @@ namespace RealDriver.PLC.AB
                         case DataType.String:
                             {
                                 OperateResult<string> or = _t.Value as OperateResult<string>;
-                                OperateResult<string> r = InnerDriverBase.ReadString(_t.AddrValue, 1);
+                                OperateResult<string> r = InnerDriver.ReadString(_t.AddrValue);
                                 if (r.IsSuccess)
                                 {
                                     or.Content = r.Content;

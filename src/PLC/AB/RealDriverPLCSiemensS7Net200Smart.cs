@@ -335,8 +335,8 @@ namespace RealDriver.PLC.AB
                             {
                                 var qualityValue = opcTagItem.Value as HslCommunication.OperateResult<string>;
 
-                                // The second argument is the length passed to the library.
-                                var rtn = InnerDriverBase.ReadString(opcTagItem.AddrValue, 1);
+                                // The library reads the length kept before the text, then the text.
+                                var rtn = InnerDriver.ReadString(opcTagItem.AddrValue);
                                 if (rtn.IsSuccess)
                                 {
                                     qualityValue.Content = rtn.Content;

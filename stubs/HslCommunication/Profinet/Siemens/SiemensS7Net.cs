@@ -88,6 +88,22 @@ namespace HslCommunication.Profinet.Siemens
             return read.IsSuccess ? OperateResult.CreateSuccessResult(read.Content[0] != 0) : OperateResult.CreateFailedResult<bool>(read);
         }
 
+        /// <summary>
+        /// Reads a text as the PLC keeps it: behind a byte with its length on an S7-200 or S7-200
+        /// Smart, behind a byte with its maximum length and a byte with its length on the others.
+        /// </summary>
+        public OperateResult<string> ReadString(string address)
+        {
+            int header = plcType == SiemensPLCS.S200 || plcType == SiemensPLCS.S200Smart ? 1 : 2;
+            OperateResult<byte[]> head = Read(address, (ushort)header);
+            if (!head.IsSuccess)
+            {
+                return OperateResult.CreateFailedResult<string>(head);
+            }
+            OperateResult<string> text = ReadString(address, (ushort)(header + head.Content[header - 1]));
+            return text.IsSuccess ? OperateResult.CreateSuccessResult(text.Content.Substring(header)) : text;
+        }
+
         public override OperateResult Write(string address, byte[] value)
         {
             int bits = value.Length * 8;
