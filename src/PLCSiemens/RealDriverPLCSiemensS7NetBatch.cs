@@ -25,9 +25,8 @@ namespace RealDriver.PLCSiemens
             SiemensByte.FillAllReadList(AllReadList, device);
 
             InnerDriver = new SiemensS7Net(myDevice.PlcType);
-            // The byte casts truncate values above 255.
-            InnerDriver.Rack = (byte)myDevice.Rack;
-            InnerDriver.Slot = (byte)myDevice.Slot;
+            InnerDriver.Rack = myDevice.Rack;
+            InnerDriver.Slot = myDevice.Slot;
 
             var pipe = new PipeTcpNet(myDevice.IP, myDevice.Port);
             pipe.ConnectTimeOut = 5000;

@@ -105,7 +105,7 @@ namespace RealDriver.PLCSiemens
                         AllAddrTypeDict[AddrType].Add(pair);
                         if (parts.Count() == 3)
                         {
-                            myTag.end_dbx = (int)UInt16.Parse(parts[2]);
+                            myTag.end_dbx = UInt16.Parse(parts[2]);
                         }
 
                     }
@@ -142,7 +142,7 @@ namespace RealDriver.PLCSiemens
                         AllAddrTypeDict[AddrType].Add(pair);
                         if (parts.Count() == 2)
                         {
-                            myTag.end_dbx = (int)UInt16.Parse(parts[1]);
+                            myTag.end_dbx = UInt16.Parse(parts[1]);
                         }
                     }
                 }
@@ -662,9 +662,9 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                Int32 value2 = (Int32)(v.Content << bitPos);
-                                Int32 clearMask = (Int32)~bitMask;
-                                Int32 result2 = (Int32)((value2 & bitMask) | (resultbit & clearMask));
+                                Int32 value2 = v.Content << bitPos;
+                                Int32 clearMask = ~bitMask;
+                                Int32 result2 = (value2 & bitMask) | (resultbit & clearMask);
 
                                 result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
@@ -692,9 +692,9 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                UInt32 value2 = (UInt32)(v.Content << bitPos);
+                                UInt32 value2 = v.Content << bitPos;
                                 UInt32 clearMask = (UInt32)~bitMask;
-                                UInt32 result2 = (UInt32)((value2 & bitMask) | (resultbit & clearMask));
+                                UInt32 result2 = (value2 & bitMask) | (resultbit & clearMask);
 
                                 result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
@@ -723,9 +723,9 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                Int64 value2 = (Int64)(v.Content << bitPos);
-                                Int64 clearMask = (Int64)~bitMask;
-                                Int64 result2 = (Int64)((value2 & bitMask) | (resultbit & clearMask));
+                                Int64 value2 = v.Content << bitPos;
+                                Int64 clearMask = ~bitMask;
+                                Int64 result2 = (value2 & bitMask) | (resultbit & clearMask);
 
                                 result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
@@ -753,9 +753,9 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                UInt64 value2 = (UInt64)(v.Content << bitPos);
+                                UInt64 value2 = v.Content << bitPos;
                                 UInt64 clearMask = (UInt64)~bitMask;
-                                UInt64 result2 = (UInt64)((value2 & bitMask) | (resultbit & clearMask));
+                                UInt64 result2 = (value2 & bitMask) | (resultbit & clearMask);
 
                                 result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
                             }
