@@ -95,8 +95,7 @@ namespace RealDriver.PLCSiemens
 
         public override OperateResult Write2Device(DataType writeDataType, OperateResult newValue, string addrType, string addrValue, bool bitEnable, UInt16 bitMask)
         {
-            var oper = SiemensByte.WriteByte(this, writeDataType, newValue, addrType, addrValue, bitEnable, bitMask);
-            return oper;
+            return SiemensByte.WriteByte(this, writeDataType, newValue, addrType, addrValue, bitEnable, bitMask);
         }
 
         // 根据寄存器类型和地址，合成一个  plc 中的地址

@@ -361,8 +361,7 @@ namespace RealDriver.PLCSiemens
 
             var ptrTag = RealDriver.BuildPLCAddress<string>(myTag.AddrType, myTag.AddrValue);
 
-            DataType dataType = myTag.DataType;
-            switch (dataType)
+            switch (myTag.DataType)
             {
                 case DataType.BOOL:
                     {
@@ -473,10 +472,9 @@ namespace RealDriver.PLCSiemens
                 System.Diagnostics.Stopwatch sw = new System.Diagnostics.Stopwatch();
                 sw.Start();
                 var operateResult = RealDriver.InnerDriverBase.Read(PlcRegisterValue, (ushort)Count);
-                DateTime dateTime = DateTime.Now;
                 // Taken once per pair, so all tags from one read share a single timestamp at
                 // second resolution.
-                string str_dateTime = dateTime.ToString("yyyy-MM-dd HH:mm:ss");
+                string str_dateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                 sw.Stop();
                 MyLogger.Debug($"end Read plc from {PlcRegisterValue},{Count} bytes, update {TagList.Count} tags, time {sw.ElapsedMilliseconds} ms");
                 if (operateResult.IsSuccess)
