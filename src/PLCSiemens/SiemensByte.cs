@@ -582,7 +582,7 @@ namespace RealDriver.PLCSiemens
                             else if (bitEnable)
                             {
                                 OperateResult<Int16> current = RealDriver.InnerDriverBase.ReadInt16(PlcRegisterValue);
-                                Int16 resultbit = current.Content;
+                                Int16 currentValue = current.Content;
                                 // bitPos becomes the index of the lowest set bit of bitMask; a
                                 // zero mask stops the loop with bitPos 0.
                                 int bitPos = 0;
@@ -592,17 +592,17 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                Int16 value2 = (Int16)(v.Content << bitPos);
+                                Int16 shiftedValue = (Int16)(v.Content << bitPos);
                                 UInt16 clearMask = (UInt16)~bitMask;
                                 // This is a read-modify-write. Current 0x1234, bitMask 0x00F0 and
-                                // value 5 give bitPos 4 and value2 0x50, so 0x50 | (0x1234 &
+                                // value 5 give bitPos 4 and shiftedValue 0x50, so 0x50 | (0x1234 &
                                 // 0xFF0F) = 0x1254. Value bits shifted outside the mask are
                                 // dropped, and a zero mask writes back the value just read. A
                                 // failed read is returned and nothing is written. A change made in
                                 // the PLC between this read and the write is overwritten.
-                                Int16 result2 = (Int16)((value2 & bitMask) | (resultbit & clearMask));
+                                Int16 mergedValue = (Int16)((shiftedValue & bitMask) | (currentValue & clearMask));
 
-                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, mergedValue) : current;
                             }
                             else
                             {
@@ -620,7 +620,7 @@ namespace RealDriver.PLCSiemens
                             else if (bitEnable)
                             {
                                 OperateResult<UInt16> current = RealDriver.InnerDriverBase.ReadUInt16(PlcRegisterValue);
-                                UInt16 resultbit = current.Content;
+                                UInt16 currentValue = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -628,12 +628,12 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                UInt16 value2 = (UInt16)(v.Content << bitPos);
+                                UInt16 shiftedValue = (UInt16)(v.Content << bitPos);
                                 UInt16 clearMask = (UInt16)~bitMask;
                                 // Same merge as the INT16 case, on unsigned values.
-                                UInt16 result2 = (UInt16)((value2 & bitMask) | (resultbit & clearMask));
+                                UInt16 mergedValue = (UInt16)((shiftedValue & bitMask) | (currentValue & clearMask));
 
-                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, mergedValue) : current;
                             }
                             else
                             {
@@ -652,7 +652,7 @@ namespace RealDriver.PLCSiemens
                             else if (bitEnable)
                             {
                                 OperateResult<Int32> current = RealDriver.InnerDriverBase.ReadInt32(PlcRegisterValue);
-                                Int32 resultbit = current.Content;
+                                Int32 currentValue = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -660,11 +660,11 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                Int32 value2 = v.Content << bitPos;
+                                Int32 shiftedValue = v.Content << bitPos;
                                 Int32 clearMask = ~bitMask;
-                                Int32 result2 = (value2 & bitMask) | (resultbit & clearMask);
+                                Int32 mergedValue = (shiftedValue & bitMask) | (currentValue & clearMask);
 
-                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, mergedValue) : current;
                             }
                             else
                             {
@@ -682,7 +682,7 @@ namespace RealDriver.PLCSiemens
                             else if (bitEnable)
                             {
                                 OperateResult<UInt32> current = RealDriver.InnerDriverBase.ReadUInt32(PlcRegisterValue);
-                                UInt32 resultbit = current.Content;
+                                UInt32 currentValue = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -690,11 +690,11 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                UInt32 value2 = v.Content << bitPos;
+                                UInt32 shiftedValue = v.Content << bitPos;
                                 UInt32 clearMask = (UInt32)~bitMask;
-                                UInt32 result2 = (value2 & bitMask) | (resultbit & clearMask);
+                                UInt32 mergedValue = (shiftedValue & bitMask) | (currentValue & clearMask);
 
-                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, mergedValue) : current;
                             }
                             else
                             {
@@ -713,7 +713,7 @@ namespace RealDriver.PLCSiemens
                             else if (bitEnable)
                             {
                                 OperateResult<Int64> current = RealDriver.InnerDriverBase.ReadInt64(PlcRegisterValue);
-                                Int64 resultbit = current.Content;
+                                Int64 currentValue = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -721,11 +721,11 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                Int64 value2 = v.Content << bitPos;
+                                Int64 shiftedValue = v.Content << bitPos;
                                 Int64 clearMask = ~bitMask;
-                                Int64 result2 = (value2 & bitMask) | (resultbit & clearMask);
+                                Int64 mergedValue = (shiftedValue & bitMask) | (currentValue & clearMask);
 
-                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, mergedValue) : current;
                             }
                             else
                             {
@@ -743,7 +743,7 @@ namespace RealDriver.PLCSiemens
                             else if (bitEnable)
                             {
                                 OperateResult<UInt64> current = RealDriver.InnerDriverBase.ReadUInt64(PlcRegisterValue);
-                                UInt64 resultbit = current.Content;
+                                UInt64 currentValue = current.Content;
                                 int bitPos = 0;
                                 UInt16 mask = bitMask;
                                 while ((mask & 1) == 0 && mask != 0)
@@ -751,11 +751,11 @@ namespace RealDriver.PLCSiemens
                                     mask >>= 1;
                                     bitPos++;
                                 }
-                                UInt64 value2 = v.Content << bitPos;
+                                UInt64 shiftedValue = v.Content << bitPos;
                                 UInt64 clearMask = (UInt64)~bitMask;
-                                UInt64 result2 = (value2 & bitMask) | (resultbit & clearMask);
+                                UInt64 mergedValue = (shiftedValue & bitMask) | (currentValue & clearMask);
 
-                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, result2) : current;
+                                result = current.IsSuccess ? RealDriver.InnerDriverBase.Write(PlcRegisterValue, mergedValue) : current;
                             }
                             else
                             {
